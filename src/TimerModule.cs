@@ -71,54 +71,58 @@ namespace NationalInstruments.Skyline.Timer
             return;
          }
 
-         List<CallbackState> callbacks = new List<CallbackState>();
-         lock (_callbackStates)
+         try
          {
-            DateTime now = DateTime.Now;
-            List<string> keysToRemove = new List<string>();
-            foreach (KeyValuePair<string, CallbackState> callbackState in _callbackStates)
+            List<CallbackState> callbacks = new List<CallbackState>();
+            lock (_callbackStates)
             {
-               // Checked only every fifteen seconds, so a callback can fire up to that much late;
-               // ElapsedMinutes of zero fires on the next tick.
-               if ((now - callbackState.Value.Timestamp).TotalMinutes >= callbackState.Value.CallbackInfo.ElapsedMinutes)
+               DateTime now = DateTime.Now;
+               List<string> keysToRemove = new List<string>();
+               foreach (KeyValuePair<string, CallbackState> callbackState in _callbackStates)
                {
-                  if (callbackState.Value.CallbackAction != null)
+                  // Checked only every fifteen seconds, so a callback can fire up to that much late;
+                  // ElapsedMinutes of zero fires on the next tick.
+                  if ((now - callbackState.Value.Timestamp).TotalMinutes >= callbackState.Value.CallbackInfo.ElapsedMinutes)
                   {
-                     // An entry with no action is still rescheduled or removed as if it had fired.
-                     callbacks.Add(callbackState.Value);
-                  }
+                     if (callbackState.Value.CallbackAction != null)
+                     {
+                        // An entry with no action is still rescheduled or removed as if it had fired.
+                        callbacks.Add(callbackState.Value);
+                     }
 
-                  if (callbackState.Value.CallbackInfo.CallbackType == TimerCallbackType.Repeating)
-                  {
-                     // Resets from this tick, not from the due time, so lateness accumulates
-                     // across repeats.
-                     callbackState.Value.Timestamp = now;
+                     if (callbackState.Value.CallbackInfo.CallbackType == TimerCallbackType.Repeating)
+                     {
+                        // Resets from this tick, not from the due time, so lateness accumulates
+                        // across repeats.
+                        callbackState.Value.Timestamp = now;
+                     }
+                     else
+                     {
+                        // Removal is deferred because the dictionary cannot change while it is being
+                        // enumerated.
+                        keysToRemove.Add(callbackState.Key);
+                     }
                   }
-                  else
-                  {
-                     // Removal is deferred because the dictionary cannot change while it is being
-                     // enumerated.
-                     keysToRemove.Add(callbackState.Key);
-                  }
+               }
+
+               foreach (string key in keysToRemove)
+               {
+                  _callbackStates.Remove(key);
                }
             }
 
-            foreach (string key in keysToRemove)
+            // Callbacks run outside the lock so a slow or re-registering callback cannot block
+            // registration or deadlock.
+            foreach (CallbackState callback in callbacks)
             {
-               _callbackStates.Remove(key);
+               callback.CallbackAction.Invoke(callback.CallbackInfo);
             }
          }
-
-         // Callbacks run outside the lock so a slow or re-registering callback cannot block
-         // registration or deadlock.
-         foreach (CallbackState callback in callbacks)
+         finally
          {
-            callback.CallbackAction.Invoke(callback.CallbackInfo);
+            // Reset however the callbacks end, so a callback that throws does not stop later ticks.
+            _timerSync = 0;
          }
-
-         // Reached only if no callback throws; an exception leaves the flag set and every later
-         // tick returns early.
-         _timerSync = 0;
       }
 
       /// <summary>

@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using NationalInstruments.Skyline.SkylineMessageLibrary.TimerMessages;
+using NationalInstruments.Skyline.Timer;
 using Xunit;
 
 [assembly: CollectionBehavior(MaxParallelThreads = 4)]
@@ -100,6 +104,26 @@ namespace TimerTests
       {
          Assert.Equal(0, _shared.Count(HostRun.Callback("Alarms", "late")));
          Assert.Equal(2, _shared.Count(HostRun.Callback("Alarms", "twice")));
+      }
+   }
+
+   public class TimerModuleTest
+   {
+      [Fact]
+      public async Task ThrowingCallbackStopsNeitherLaterTicksNorDispose()
+      {
+         int count = 0;
+         TimerModule timerModule = new TimerModule();
+         timerModule.RegisterCallback(
+            new TimerCallbackInfo { ReplyTo = "Alarms", Token = "count", CallbackType = TimerCallbackType.Repeating },
+            info => Interlocked.Increment(ref count));
+         timerModule.RegisterCallback(
+            new TimerCallbackInfo { ReplyTo = "Alarms", Token = "throw", CallbackType = TimerCallbackType.Repeating },
+            info => throw new InvalidOperationException());
+         timerModule.Start();
+
+         Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref count) >= 2, TimeSpan.FromSeconds(40)));
+         await Task.Run(timerModule.Dispose).WaitAsync(TimeSpan.FromSeconds(40));
       }
    }
 }
