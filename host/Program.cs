@@ -1,6 +1,5 @@
 // A short service host: composes the service whose Option is the first argument, waits for the
 // shutdown event, then disposes the service.
-using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
