@@ -85,7 +85,10 @@ namespace NationalInstruments.Skyline.Timer
       private void ReceiveUnregisterCallbackRoutedMessage(GenericMessage message)
       {
          TimerUnregisterCallbackRoutedMessage msg = message.ToTimerUnregisterCallbackRoutedMessage();
-         _timerModule.UnregisterCallback(message.ReplyTo, msg.Token);
+         // Removes the entry under the key that registration used: Origin with ReplyToOrigin, else
+         // the sender.
+         string replyTo = msg.ReplyToOrigin && !string.IsNullOrEmpty(msg.Origin) ? msg.Origin : message.ReplyTo;
+         _timerModule.UnregisterCallback(replyTo, msg.Token);
          PublishGenericResponse(msg);
       }
 

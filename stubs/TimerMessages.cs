@@ -36,6 +36,10 @@ namespace NationalInstruments.Skyline.SkylineMessageLibrary.TimerMessages
    public class TimerUnregisterCallbackRoutedMessage : RoutedMessage
    {
       public string Token { get; set; }
+
+      public bool ReplyToOrigin { get; set; }
+
+      public string Origin { get; set; }
    }
 
    public class TimerCallbackResponseRoutedMessage : RoutedMessage

@@ -38,6 +38,8 @@ namespace TimerTests
          Register("Alarms", "gone", "Repeating", 0, "4");
          Send("TimerUnregisterCallbackRoutedMessage", "Alarms", "5", new { Token = "gone" });
          Send("TimerRegisterCallbackRoutedMessage", "Alarms", "6", new { Token = "origin", CallbackType = "Repeating", ElapsedMinutes = 0, ReplyToOrigin = true, Origin = "Pager" });
+         Send("TimerRegisterCallbackRoutedMessage", "Alarms", "12", new { Token = "origin gone", CallbackType = "Repeating", ElapsedMinutes = 0, ReplyToOrigin = true, Origin = "Pager" });
+         Send("TimerUnregisterCallbackRoutedMessage", "Alarms", "13", new { Token = "origin gone", ReplyToOrigin = true, Origin = "Pager" });
          Send("TimerRegisterCallbackRoutedMessage", "Alarms", "7", new { Token = "no origin", CallbackType = "Repeating", ElapsedMinutes = 0, ReplyToOrigin = true });
          Register("Alarms", "late", "Repeating", 1, "8");
          Register("Alarms", "twice", "Repeating", 0, "9");
@@ -89,6 +91,7 @@ namespace TimerTests
       {
          _shared.AssertRespondedAtOnce("5");
          Assert.Equal(0, _shared.Count(HostRun.Callback("Alarms", "gone")));
+         Assert.Equal(0, _shared.Count(HostRun.Callback("Pager", "origin gone")));
       }
 
       [Fact]
