@@ -74,10 +74,9 @@ namespace NationalInstruments.Skyline.Timer
       {
          // The callback reaches the requester through a routing key from its ReplyTo, carrying
          // only the token.
-         string routingKey = MessageHeader.GetRoutingKey(info.ReplyTo, "TimerCallbackResponseRoutedMessage");
          TimerCallbackResponseRoutedMessage msg
             = new TimerCallbackResponseRoutedMessage(info.Token);
-         msg.RoutingKey = routingKey;
+         msg.RoutingKey = MessageHeader.GetRoutingKey(info.ReplyTo, "TimerCallbackResponseRoutedMessage");
 
          PublishRoutedMessage(msg);
       }
